@@ -1,6 +1,6 @@
 /*
  * Test helper: one game process as the example runs it. Start lays out a fresh game folder with
- * the mod (and any other plug-ins) in BepInEx/plugins and an optional config file, has the loader
+ * the mod (and any other plug-ins) in BepInEx/plugins, an optional config file, history and videos, has the loader
  * load them, sets up the ship and runs its first frame. Keys go to the terminal's input field as
  * the example sends them, Escape and Tab to the game's quit action too.
  */
@@ -29,7 +29,8 @@ namespace LinuxTerminal.Tests
         internal PlayerControllerB Player;
         internal StartOfRound Round;
 
-        internal static Session Start(string config = "", string history = "", string player = "Alice", params Type[] plugins)
+        internal static Session Start(string config = "", string history = "", string player = "Alice",
+            Dictionary<string, int> videos = null, params Type[] plugins)
         {
             // One process loads the mod once per test: the earlier load's patches and history go.
             Engine.Reset();
@@ -50,6 +51,10 @@ namespace LinuxTerminal.Tests
             if (history.Length > 0)
             {
                 File.WriteAllText(session.HistoryFile, history);
+            }
+            foreach (var video in videos ?? new Dictionary<string, int>())
+            {
+                WriteVideo(Path.Combine(session.Root, "BepInEx", "plugins", "Television", video.Key), video.Value);
             }
 
             Chainloader.Initialize(session.Root);
@@ -111,6 +116,32 @@ namespace LinuxTerminal.Tests
         }
 
         internal Session Enter(string command) => Type(command).Press(KeyCode.Return);
+
+        /// <summary>The smallest MP4 that gives a length: a file type box, and a movie header in a movie box.</summary>
+        private static void WriteVideo(string path, int seconds)
+        {
+            byte[] header = new byte[100];
+            BigEndian(1000).CopyTo(header, 12);
+            BigEndian(seconds * 1000).CopyTo(header, 16);
+            BigEndian(0x10000).CopyTo(header, 20);
+            var file = new List<byte>(Box("ftyp", System.Text.Encoding.ASCII.GetBytes("isom"), BigEndian(512), System.Text.Encoding.ASCII.GetBytes("isom")));
+            file.AddRange(Box("moov", Box("mvhd", header)));
+            File.WriteAllBytes(path, file.ToArray());
+        }
+
+        private static byte[] Box(string type, params byte[][] parts)
+        {
+            var box = new List<byte>();
+            foreach (byte[] part in parts)
+            {
+                box.AddRange(part);
+            }
+            box.InsertRange(0, System.Text.Encoding.ASCII.GetBytes(type));
+            box.InsertRange(0, BigEndian(box.Count + 4));
+            return box.ToArray();
+        }
+
+        private static byte[] BigEndian(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
 
         /// <summary>Calls a member the mod keeps to itself.</summary>
         internal static object Call(Type type, string method, params object[] arguments) =>

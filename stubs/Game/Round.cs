@@ -130,6 +130,11 @@ public class StartOfRound : MonoBehaviour
         yield return new WaitForSeconds(3f);
         yield return new WaitForSecondsRealtime(4f);
         gameStats = new EndOfGameStats();
+        foreach (PlayerControllerB player in FindObjectsOfType<PlayerControllerB>())
+        {
+            player.isPlayerDead = false;
+            player.isInHangarShipRoom = true;
+        }
         inShipPhase = true;
         shipHasLanded = false;
         shipDoorsEnabled = false;
