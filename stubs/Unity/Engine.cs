@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Unity engine's object model: objects, game objects, components, behaviours,
  * coroutines, time and frames. Engine.Frame is the host's part of the player loop: it advances the
- * clocks, then runs Start, Update, the coroutines and LateUpdate of every live behaviour.
+ * clocks, then runs Start, Update, the coroutines and LateUpdate of every live behaviour. A
+ * coroutine runs to its first wait when started, and goes on from the next frame.
  * Engine.Reset destroys every object, as loading a new scene does.
  */
 using System;
@@ -307,6 +308,7 @@ namespace UnityEngine
         internal float resumeAtRealtime;
         internal Coroutine waitingFor;
         internal bool done;
+        internal int startedInFrame = Engine.frame;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -361,6 +363,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        internal static int frame;
 
         /// <summary>One frame: the clocks move on, then Start, Update, coroutines and LateUpdate run.</summary>
         public static void Frame(float seconds = 1f / 60f)
@@ -368,6 +371,7 @@ namespace UnityEngine
             Time.deltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
+            frame++;
 
             var live = new List<MonoBehaviour>(Object.FindObjectsOfType<MonoBehaviour>());
             foreach (MonoBehaviour behaviour in live)
@@ -389,7 +393,7 @@ namespace UnityEngine
                 {
                     coroutine.done = true;
                 }
-                else if (Time.time >= coroutine.resumeAt && Time.unscaledTime >= coroutine.resumeAtRealtime &&
+                else if (coroutine.startedInFrame != frame && Time.time >= coroutine.resumeAt && Time.unscaledTime >= coroutine.resumeAtRealtime &&
                     (coroutine.waitingFor == null || coroutine.waitingFor.done))
                 {
                     Step(coroutine);

@@ -142,7 +142,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>A view over text: its scrollbar's size is the share of the text's lines that fit.</summary>
-    public sealed class ScrollRect : Behaviour
+    public sealed class ScrollRect : MonoBehaviour
     {
         public RectTransform content { get; set; }
 
@@ -170,7 +170,7 @@ namespace UnityEngine.UI
         private void LateUpdate() => Refresh();
     }
 
-    public sealed class CanvasScaler : Behaviour
+    public sealed class CanvasScaler : MonoBehaviour
     {
         public enum ScaleMode
         {
