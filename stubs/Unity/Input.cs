@@ -55,8 +55,6 @@ namespace UnityEngine.InputSystem
         None,
         Escape,
         Tab,
-        E,
-        O,
     }
 
     public class InputControl

@@ -142,25 +142,16 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        /// <summary>Reads #RGB, #RRGGBB or #RRGGBBAA.</summary>
+        /// <summary>Reads #RRGGBB.</summary>
         public static bool TryParseHtmlString(string html, out Color color)
         {
             color = default;
-            if (string.IsNullOrEmpty(html) || html[0] != '#')
+            if (html == null || html.Length != 7 || html[0] != '#' ||
+                !int.TryParse(html.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int value))
             {
                 return false;
             }
-            string hex = html.Substring(1);
-            if (hex.Length == 3)
-            {
-                hex = string.Concat(hex[0], hex[0], hex[1], hex[1], hex[2], hex[2]);
-            }
-            if ((hex.Length != 6 && hex.Length != 8) ||
-                !uint.TryParse(hex.Length == 6 ? hex + "FF" : hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint value))
-            {
-                return false;
-            }
-            color = new Color((value >> 24) / 255f, ((value >> 16) & 255) / 255f, ((value >> 8) & 255) / 255f, (value & 255) / 255f);
+            color = new Color((value >> 16) / 255f, ((value >> 8) & 255) / 255f, (value & 255) / 255f);
             return true;
         }
     }

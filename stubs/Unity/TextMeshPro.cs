@@ -1,10 +1,11 @@
 /*
  * Stand-in for TextMeshPro: a text component laid out in a monospaced grid, and the input field.
  * TMP_Text places each character of its text (rich-text tags take no room, colour tags colour what
- * they wrap, indent tags move the text that follows to their column) in cells fontSize * 0.6 wide and fontSize * 1.2 high, wrapping lines at the rect's
- * width, and reports them through textInfo. TMP_InputField shows its text with a zero-width space
- * after it, as the real field does, and handles a key event in KeyPressed: typing, deleting,
- * moving the caret, and submitting on Return or keypad Enter.
+ * they wrap, indent tags move the text that follows to their column) in cells fontSize * 0.6 wide
+ * and fontSize * 1.2 high, wrapping lines at the rect's width between words, and reports them
+ * through textInfo. TMP_InputField shows its text with a zero-width space after it, as the real
+ * field does, and handles a key event in KeyPressed: typing, deleting, and submitting on Return
+ * or keypad Enter.
  */
 using System;
 using System.Collections.Generic;
@@ -84,6 +85,7 @@ namespace TMPro
             int line = 0;
             int column = 0;
             int indent = 0;
+            int lineStart = 0;
             for (int at = 0; at < content.Length; at++)
             {
                 char ch = content[at];
@@ -120,27 +122,28 @@ namespace TMPro
                 bool takesRoom = ch != '\n' && ch != '\u200B';
                 if (takesRoom && column >= perLine)
                 {
+                    // A word that does not fit moves to the next line whole, after the line's last space.
+                    int space = placed.Count > lineStart
+                        ? placed.FindLastIndex(placed.Count - 1, placed.Count - lineStart, before => before.character == ' ')
+                        : -1;
                     line++;
                     column = indent;
+                    lineStart = placed.Count;
+                    if (ch != ' ' && space >= 0)
+                    {
+                        for (int moved = space + 1; moved < placed.Count; moved++)
+                        {
+                            placed[moved] = Place(placed[moved], line, column++);
+                        }
+                        lineStart = space + 1;
+                    }
                 }
-                float baseline = -line * fontSize * 1.2f - fontSize * 0.8f;
-                placed.Add(new TMP_CharacterInfo
-                {
-                    character = ch,
-                    index = at,
-                    lineNumber = line,
-                    origin = margin.x + column * advance,
-                    xAdvance = margin.x + (column + (takesRoom ? 1 : 0)) * advance,
-                    ascender = baseline + fontSize * 0.8f,
-                    descender = baseline - fontSize * 0.2f,
-                    pointSize = fontSize,
-                    isVisible = ch > ' ' && ch != '\u200B',
-                    color = painted,
-                });
+                placed.Add(Place(new TMP_CharacterInfo { character = ch, index = at, isVisible = ch > ' ' && ch != '\u200B', color = painted }, line, column));
                 if (ch == '\n')
                 {
                     line++;
                     column = indent;
+                    lineStart = placed.Count;
                 }
                 else if (takesRoom)
                 {
@@ -154,6 +157,20 @@ namespace TMPro
                 characterCount = placed.Count,
                 lineCount = placed.Count == 0 ? 0 : line + 1,
             };
+        }
+
+        private TMP_CharacterInfo Place(TMP_CharacterInfo character, int line, int column)
+        {
+            float advance = fontSize * 0.6f;
+            float baseline = -line * fontSize * 1.2f - fontSize * 0.8f;
+            bool takesRoom = character.character != '\n' && character.character != '\u200B';
+            character.lineNumber = line;
+            character.origin = margin.x + column * advance;
+            character.xAdvance = margin.x + (column + (takesRoom ? 1 : 0)) * advance;
+            character.ascender = baseline + fontSize * 0.8f;
+            character.descender = baseline - fontSize * 0.2f;
+            character.pointSize = fontSize;
+            return character;
         }
     }
 
@@ -267,12 +284,6 @@ namespace TMPro
                     {
                         text = shown.Remove(caret, 1);
                     }
-                    return EditState.Continue;
-                case KeyCode.LeftArrow:
-                    stringPosition = caret - 1;
-                    return EditState.Continue;
-                case KeyCode.RightArrow:
-                    stringPosition = caret + 1;
                     return EditState.Continue;
             }
 
