@@ -49,7 +49,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
             if (written.TryGetValue(section + "\n" + key, out string text))
             {
                 entry.SetSerializedValue(text);
@@ -96,17 +96,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(string section, string key, Type settingType, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file;
             Section = section;
             Key = key;
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = description;
         }
-
-        public ConfigFile ConfigFile { get; }
 
         public string Section { get; }
 
@@ -146,8 +143,8 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), defaultValue, description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
+            : base(section, key, typeof(T), defaultValue, description)
         {
             value = (T)Clamp(defaultValue);
         }

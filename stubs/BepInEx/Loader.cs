@@ -37,7 +37,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
@@ -54,8 +54,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
 
         public BaseUnityPlugin Instance { get; internal set; }
-
-        public string Location { get; internal set; }
     }
 
     public static class Paths

@@ -21,12 +21,15 @@ namespace Television
         private static readonly string[] Extensions = { ".mp4", ".webm", ".mkv", ".mov", ".avi" };
 
         private static ManualLogSource log;
+        // The tv command reads these, and writes the offset, through reflection.
+#pragma warning disable CS0169, CS0649
         private static string[] videos = new string[0];
         private static double[] lengths;
         private static double offset;
         private static ConfigEntry<bool> channel;
         /// <summary>The host's playlist as a client received it; the host itself has none.</summary>
         private static List<ValueTuple<string, double>> hostSchedule;
+#pragma warning restore CS0169, CS0649
 
         private bool tvWasOn;
 

@@ -201,7 +201,7 @@ namespace UnityEngine.EventSystems
 {
     public sealed class EventSystem : Behaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
 
         public GameObject currentSelectedGameObject { get; private set; }
 

@@ -44,8 +44,6 @@ namespace TMPro
         private float size = 36f;
         private TMP_TextInfo info;
 
-        public bool richText { get; set; } = true;
-
         public string text
         {
             get => content;
@@ -89,7 +87,7 @@ namespace TMPro
             for (int at = 0; at < content.Length; at++)
             {
                 char ch = content[at];
-                int close = ch == '<' && richText ? content.IndexOf('>', at) : -1;
+                int close = ch == '<' ? content.IndexOf('>', at) : -1;
                 if (close > at && content.IndexOf('<', at + 1, close - at - 1) < 0)
                 {
                     string tag = content.Substring(at + 1, close - at - 1);
