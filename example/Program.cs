@@ -84,7 +84,6 @@ internal static class Program
                 character = key.KeyChar,
                 control = key.Modifiers.HasFlag(ConsoleModifiers.Control),
                 alt = key.Modifiers.HasFlag(ConsoleModifiers.Alt),
-                shift = key.Modifiers.HasFlag(ConsoleModifiers.Shift),
             };
             terminal.screenText.ProcessEvent(typed);
             if (key.Key == ConsoleKey.Escape || key.Key == ConsoleKey.Tab)

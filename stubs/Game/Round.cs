@@ -246,9 +246,11 @@ public class ShipTeleporter : MonoBehaviour
 public class StartMatchLever : MonoBehaviour
 {
     public InteractTrigger triggerScript;
-    public bool leverHasBeenPulled;
 
-    public void LeverAnimation() => leverHasBeenPulled = !leverHasBeenPulled;
+    /// <summary>The lever's animation; nothing is drawn here.</summary>
+    public void LeverAnimation()
+    {
+    }
 
     public void PullLever()
     {
@@ -288,17 +290,12 @@ public class HUDManager : MonoBehaviour
     public static HUDManager Instance { get; private set; }
 
     public AudioSource UIAudio;
-    public string[] controlTips = new string[3];
 
     private void Awake() => Instance = this;
 
+    /// <summary>A hint on the HUD; the HUD is not drawn here.</summary>
     public void ChangeControlTip(int toolTipNumber, string changeTo, bool clearAllOther = false)
     {
-        if (clearAllOther)
-        {
-            Array.Clear(controlTips, 0, controlTips.Length);
-        }
-        controlTips[toolTipNumber] = changeTo;
     }
 }
 

@@ -240,11 +240,7 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Vector3 localPosition { get; set; }
 

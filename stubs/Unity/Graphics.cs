@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         Point,
         Bilinear,
-        Trilinear,
     }
 
     public enum RenderMode
@@ -25,9 +24,9 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
+        public int width { get; set; }
 
-        public virtual int height { get; set; }
+        public int height { get; set; }
 
         public FilterMode filterMode { get; set; }
     }
@@ -40,11 +39,12 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public bool IsCreated { get; private set; }
+        /// <summary>Nothing is rendered here, so there is no buffer to allocate or free.</summary>
+        public bool Create() => true;
 
-        public bool Create() => IsCreated = true;
-
-        public void Release() => IsCreated = false;
+        public void Release()
+        {
+        }
     }
 
     public sealed class Camera : Behaviour

@@ -38,8 +38,6 @@ namespace UnityEngine
         public bool control { get; set; }
 
         public bool command { get; set; }
-
-        public bool shift { get; set; }
     }
 
     public static class GUIUtility
