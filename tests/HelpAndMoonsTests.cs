@@ -1,5 +1,5 @@
 /*
- * The help and moons jobs (J8, J9) through the shell, then the rules they rest on: reading the
+ * The help and moons jobs through the shell, then the rules they rest on: reading the
  * game's pages, the fixed part of a command, which keywords help lists, the moons' colours, names
  * found in the page, prices read from route, and the table's two layouts.
  */
@@ -30,6 +30,7 @@ namespace LinuxTerminal.Tests
         {
             var session = Session.Start().Open();
             var scare = ScriptableObject.CreateInstance<TerminalNode>();
+            scare.displayText = "Boo.\n";
             AddKeyword(session.Terminal, "ghost", scare);
             TerminalApi.TerminalApi.CommandInfos.Add(new TerminalApi.CommandInfo { TriggerNode = scare, Description = "Scares\nthe <b>crew</b>" });
             InteractiveTerminalManager.registeredApplications["Lategame"] = null;
@@ -43,6 +44,9 @@ namespace LinuxTerminal.Tests
                 Assert.Contains("\nMODS AND EXTRAS\nLategameOpens a menu\ncreditsHow many credits the crew has.\nghostScares the crew\n\n", help);
                 Assert.EndsWith("\n1 purchased items on route.\nalice@ship:~$ ", help);
                 Assert.Contains("<color=#8AE234>moons</color><indent=", session.Terminal.screenText.text);
+
+                session.Enter("ghost");
+                Assert.EndsWith("$ ghost\nBoo.\nalice@ship:~$ ", session.Screen);
             }
             finally
             {

@@ -1,5 +1,5 @@
 /*
- * The radar kept on (J16) and the sharper monitors (J17), then Enlarge's cap and skips and the
+ * The radar kept on and the sharper monitors, then Enlarge's cap and skips and the
  * overlays' three ways of keeping their size.
  */
 using System.Collections;

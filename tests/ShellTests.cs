@@ -1,6 +1,8 @@
 /*
- * One test for each of the shell's own jobs (J1-J7, J10, J15, J18), through the mod as the loader
- * loads it and the ship as the game sets it up, with keys going to the terminal's input field.
+ * One test for each of the shell's own jobs (loading, opening and quitting, line editing,
+ * history, completion, commands to the game, mistyped commands, clear and exit, scrolling and
+ * the look settings), through the mod as the loader loads it and the ship as the game sets it
+ * up, with keys going to the terminal's input field.
  */
 using System;
 using System.IO;

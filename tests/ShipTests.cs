@@ -1,5 +1,5 @@
 /*
- * The ship jobs (J11 controls, J12 land, J13 sudo restart) through the shell, then their
+ * The ship jobs (controls, land, sudo restart) through the shell, then their
  * refusals, systemctl's branches, how players are found, and the fired cutscene's shortcut.
  */
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * The tv job (J14) with the Television plug-in loaded and short videos in its folder, then how a
+ * The tv job with the Television plug-in loaded and short videos in its folder, then how a
  * video is matched, lengths, the shared clock, the client's path, and what is said when
  * Television, its videos or the TV are missing.
  */

@@ -16,7 +16,7 @@ namespace UnityEngine
     {
         internal bool destroyed;
 
-        public virtual string name { get; set; }
+        public virtual string name { get; set; } = "";
 
         public static bool operator ==(Object a, Object b)
         {
