@@ -89,11 +89,14 @@ internal sealed class MonitorResolution : MonoBehaviour {
     var map = radar.mapCamera != null ? radar.mapCamera : radar.cam;
     // Collected before the resize, so the stored factors are the original ones.
     var overlays = FindOverlays(map);
-    // A camera that is left alone gives 1, so its overlays are targeted at their current factor.
+    // A camera that is left alone gives 1, and its overlays are left alone too, so a second call
+    // for a camera already raised does not take them back to the factor they had before.
     float scale = Enlarge("Radar", map, Plugin.MapResolution.Value);
     foreach (var pair in overlays) {
       // For example, an overlay at factor 1.5 on a texture doubled in size is taken to 3.
-      StartCoroutine(KeepOverlaySize(pair.Key, pair.Value * scale));
+      if (scale > 1f) {
+        StartCoroutine(KeepOverlaySize(pair.Key, pair.Value * scale));
+      }
     }
 
     // The body cam's multiplier is not used, since no overlays are gathered for it.

@@ -502,8 +502,9 @@ internal sealed class Shell : MonoBehaviour
             {
                 blankLines++;
             }
-            else if (text[at] != 'n' || at + 1 >= text.Length || text[at + 1] != '\n')
+            else if (text.IndexOf('\n', at) < 0 || !string.IsNullOrWhiteSpace(text.Substring(at, text.IndexOf('\n', at) - at)))
             {
+                // A line of only spaces or tabs is blank too; one with anything else starts the text.
                 break;
             }
         }

@@ -57,6 +57,13 @@ namespace LinuxTerminal.Tests
             Object.Destroy(session.Terminal.GetComponent<MonitorResolution>());
             Assert.Equal((512, 512, FilterMode.Point), (map.width, map.height, map.filterMode));
             Assert.Equal((480, 270), (body.width, body.height));
+
+            // On the map screen itself it raises the map once, and an overlay with no scaler keeps
+            // the doubled factor instead of being taken back.
+            Object.Destroy(GameObject.Find("MapOverlay").GetComponent<CanvasScaler>());
+            session.Round.mapScreen.gameObject.AddComponent<MonitorResolution>();
+            session.Frames(6);
+            Assert.Equal((1024, 4f), (map.width, GameObject.Find("MapOverlay").GetComponent<Canvas>().scaleFactor));
         }
 
         [Fact]
