@@ -33,7 +33,7 @@ namespace LinuxTerminal
                 : "Land on " + Moons.NameOf(level) + "? Weather: " +
                   Theme.Paint(Moons.WeatherName(level), Moons.WeatherColor(Moons.WeatherName(level)));
 
-            return shell.Ask(prompt, new Func<string>(() =>
+            return shell.Ask(prompt, () =>
             {
                 // Conditions may have changed while the question was open
                 string blockedNow = LandingProblem();
@@ -43,7 +43,7 @@ namespace LinuxTerminal
                 // pull spans frames.
                 shell.StartCoroutine(PullLever());
                 return "Landing.";
-            }));
+            });
         }
 
         static string LandingProblem()
@@ -95,7 +95,7 @@ namespace LinuxTerminal
             if (!StartOfRound.Instance.inShipPhase)
                 warning += "\nThe ship takes off first. Anyone outside is left behind.";
 
-            return shell.Ask(warning + " Restart?", new Func<string>(() =>
+            return shell.Ask(warning + " Restart?", () =>
             {
                 string stillBlocked = RestartProblem(shell);
                 if (stillBlocked != null) return "sudo: " + stillBlocked;
@@ -105,7 +105,7 @@ namespace LinuxTerminal
                 shell.Restarting = true;
                 shell.StartCoroutine(RestartRun(shell));
                 return StartOfRound.Instance.inShipPhase ? "Restarting." : "Taking off. The new run starts in orbit.";
-            }));
+            });
         }
 
         static string RestartProblem(Shell shell)

@@ -559,7 +559,7 @@ internal sealed class Shell : MonoBehaviour
     {
         // Enter is left to the game so its submit runs; every other key is reported as handled
         // even when it does nothing, so the field never edits text on its own.
-        if (e.keyCode == KeyCode.Return || (int)e.keyCode == 271)
+        if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter)
         {
             return false;
         }

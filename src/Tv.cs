@@ -329,11 +329,7 @@ namespace LinuxTerminal
             var playlist = hostSchedule.GetValue(null) as List<ValueTuple<string, double>>;
             if (playlist != null)
                 foreach (var entry in playlist)
-                {
-                    var key = entry.Item1;
-                    var length = entry.Item2;
-                    all.Add(new Video(key, length));
-                }
+                    all.Add(new Video(entry.Item1, entry.Item2));
             else if (tv == null)
             {
                 // No TV yet: the plugin's own files, those with a length.
