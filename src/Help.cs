@@ -468,8 +468,8 @@ internal static class Help {
     foreach (string raw in (page + "\n").Split('\n')) {
       string text = Clean(raw);
       // Clean strips tags first, so a '>' wrapped in markup is still seen at the start.
-      bool indented = text.Length > 0 && text[0] == '>';
-      if (text.Length == 0 || indented) {
+      bool namesCommand = text.Length > 0 && text[0] == '>';
+      if (text.Length == 0 || namesCommand) {
         AddEntry(header, description, entries);
         // An empty line clears the header. Any text after it, up to the next '>' line, collects
         // under no header and is dropped by AddEntry.

@@ -325,8 +325,8 @@ namespace LinuxTerminal
             {
                 // The last word of a row and the last word overall end with a newline instead of
                 // padding.
-                bool row_full = (index + 1) % perRow == 0 || index == shown - 1;
-                table.Append(row_full ? words[index] + "\n" : words[index].PadRight(column));
+                bool rowFull = (index + 1) % perRow == 0 || index == shown - 1;
+                table.Append(rowFull ? words[index] + "\n" : words[index].PadRight(column));
             }
 
             if (shown < words.Count) table.Append("... and ")
@@ -401,15 +401,15 @@ namespace LinuxTerminal
             int[] row = new int[b.Length + 1];
             for (int column = 0; column <= b.Length; column++) row[column] = column;
 
-            for (int row_at = 1; row_at <= a.Length; row_at++)
+            for (int rowAt = 1; rowAt <= a.Length; rowAt++)
             {
                 int[] next = new int[b.Length + 1];
-                next[0] = row_at;
+                next[0] = rowAt;
                 for (int column = 1; column <= b.Length; column++)
                 {
                     // The diagonal cell gives substitution, row[column] gives deletion from a, and
                     // next[column - 1] gives insertion.
-                    int substitute = row[column - 1] + (a[row_at - 1] == b[column - 1] ? 0 : 1);
+                    int substitute = row[column - 1] + (a[rowAt - 1] == b[column - 1] ? 0 : 1);
                     next[column] = Math.Min(substitute, Math.Min(row[column], next[column - 1]) + 1);
                 }
                 row = next;

@@ -158,11 +158,11 @@ namespace LinuxTerminal
         /// </summary>
         private static string Teleport(bool inverse, string name)
         {
-            var box = inverse ? "inverse" : "teleporter";
+            var unit = inverse ? "inverse" : "teleporter";
             var teleporter = FindTeleporter(inverse);
-            if (teleporter == null) return box + ": not installed, buy one first";
-            if (inverse && StartOfRound.Instance.inShipPhase) return box + ": cannot be used in orbit";
-            if (!teleporter.buttonTrigger.interactable) return box + ": " + TeleporterState(teleporter);
+            if (teleporter == null) return unit + ": not installed, buy one first";
+            if (inverse && StartOfRound.Instance.inShipPhase) return unit + ": cannot be used in orbit";
+            if (!teleporter.buttonTrigger.interactable) return unit + ": " + TeleporterState(teleporter);
 
             if (name.Length > 0) return TeleportPlayer(teleporter, name);
             teleporter.PressTeleportButtonOnLocalClient();
